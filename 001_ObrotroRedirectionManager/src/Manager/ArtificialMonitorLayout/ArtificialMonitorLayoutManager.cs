@@ -32,8 +32,8 @@ namespace Obrotro.RedirectionManager.Manager.ArtificialMonitorLayout
         }
 
         /// <summary>
-        /// This overload works out a delegate type but never converts the pointer or stores a
-        /// delegate, so native pointers registered here leave both callbacks null.
+        /// Wraps a native function pointer as the delegate type matching the code and stores it
+        /// through the Delegate overload.
         /// </summary>
         public void RegisterCallback(SettingsCallbackFunction code, IntPtr ptrNativeFunction)
         {
@@ -50,10 +50,12 @@ namespace Obrotro.RedirectionManager.Manager.ArtificialMonitorLayout
                 default:
                     break;
             }
+
+            RegisterCallback(code, Marshal.GetDelegateForFunctionPointer(ptrNativeFunction, callbackType));
         }
 
         /// <summary>
-        /// The only path in this class that sets the callbacks; a repeat registration for a code
+        /// Sets the callbacks for both registration paths; a repeat registration for a code
         /// overwrites the previous one.
         /// </summary>
         public void RegisterCallback(SettingsCallbackFunction code, System.Delegate method)
@@ -73,8 +75,7 @@ namespace Obrotro.RedirectionManager.Manager.ArtificialMonitorLayout
 
         #region IArtificialMonitorLayoutManager
         /// <summary>
-        /// Throws NullReferenceException unless a Set delegate was supplied through the Delegate
-        /// overload.
+        /// Throws NullReferenceException if no Set callback has been registered.
         /// </summary>
         public bool StoreSettings(IArtificialMonitorLayoutSettings settings)
         {
@@ -85,8 +86,7 @@ namespace Obrotro.RedirectionManager.Manager.ArtificialMonitorLayout
         }
 
         /// <summary>
-        /// Throws NullReferenceException unless a Get delegate was supplied through the Delegate
-        /// overload.
+        /// Throws NullReferenceException if no Get callback has been registered.
         /// </summary>
         public IArtificialMonitorLayoutSettings RetrieveSettings()
         {
