@@ -54,8 +54,18 @@ namespace Dazzle
         public static string SelfServiceAppDataFolder { get; set; } =
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dazzle");
 
-        /// <summary>Config, resource and image caches.</summary>
-        public static string CacheDirectory { get; set; } = Path.Combine(SelfServiceAppDataFolder, "Cache");
+        private static string cacheDirectory = Path.Combine(SelfServiceAppDataFolder, "Cache");
+
+        /// <summary>Config, resource and image caches; the folder is made when it is asked for.</summary>
+        public static string CacheDirectory
+        {
+            get
+            {
+                Directory.CreateDirectory(cacheDirectory);
+                return cacheDirectory;
+            }
+            set { cacheDirectory = value; }
+        }
 
         /// <summary>The registry key, under HKEY_CURRENT_USER, that holds a key per store.</summary>
         public static string StoresKey { get; set; } = @"Software\Dazzle\Stores";

@@ -259,7 +259,7 @@ namespace Dazzle.PNAgent
             // ending in ".xml" is rejected with null.
             if (!string.IsNullOrEmpty(url.AbsolutePath) && url.AbsolutePath.Equals("/"))
             {
-                return new Uri(url.Scheme + "://" + url.Host + PNAUrlSuffix);
+                return new Uri(url.Scheme + "://" + url.Authority + PNAUrlSuffix);
             }
             return null;
         }

@@ -120,8 +120,8 @@ namespace Dazzle.Model
 
         /// <summary>
         /// The store's apps: fetched from the store and written to the resource cache, or read
-        /// from that cache when the store cannot be reached. Each is merged with its locally
-        /// installed entry.
+        /// from that cache when the store cannot be reached (a credentials failure is thrown).
+        /// Each is merged with its locally installed entry.
         /// </summary>
         public IList<IResource> RefreshResources(bool allowCredUi)
         {
@@ -131,7 +131,7 @@ namespace Dazzle.Model
                 resources = GetResources(allowCredUi);
                 WriteResourceCache(resources);
             }
-            catch (CommsError e)
+            catch (CommsError e) when (!e.UpdateCredentialsAndRetry)
             {
                 resources = ReadResourceCache();
                 if (resources == null)
@@ -158,7 +158,6 @@ namespace Dazzle.Model
                 doc.AppendChild(root);
                 foreach (IResource r in resources)
                     CacheResourceToXml(root, r);
-                Directory.CreateDirectory(Config.CacheDirectory);
                 doc.Save(ResourceCacheFile);
             }
             catch (Exception e)

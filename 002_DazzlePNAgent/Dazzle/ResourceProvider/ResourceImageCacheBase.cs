@@ -332,22 +332,22 @@ namespace Dazzle.ResourceProvider
             return Path.Combine(Config.CacheDirectory, "Images", iconKey(size) + ".png");
         }
 
-        protected string ImageFile16
+        public string ImageFile16
         {
             get { return ImageFile(Details.Icon16); }
         }
 
-        protected string ImageFile32
+        public string ImageFile32
         {
             get { return ImageFile(Details.Icon32); }
         }
 
-        protected string ImageFile48
+        public string ImageFile48
         {
             get { return ImageFile(Details.Icon48); }
         }
 
-        protected string ImageFile256
+        public string ImageFile256
         {
             get { return ImageFile(Details.Icon256); }
         }
