@@ -1,4 +1,3 @@
-using System;
 using Obrotro.RedirectionManager.COM;
 
 namespace Obrotro.RedirectionManager.Manager.Usb
@@ -103,12 +102,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         /// </summary>
         public static UsbDeviceConnectionStatus FromString(string value)
         {
-            UsbDeviceConnectionStatus status;
-            if (value == null || !Enum.TryParse(value.Trim(), true, out status) || !Enum.IsDefined(typeof(UsbDeviceConnectionStatus), status))
-            {
-                status = UsbDeviceConnectionStatus.Other;
-            }
-            return status;
+            return UsbSettings.Parse(value, UsbDeviceConnectionStatus.Other);
         }
 
         /// <summary>

@@ -49,12 +49,20 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         /// </summary>
         public static UsbInsertionAction FromString(string value)
         {
-            UsbInsertionAction action;
-            if (value == null || !Enum.TryParse(value.Trim(), true, out action) || !Enum.IsDefined(typeof(UsbInsertionAction), action))
+            return Parse(value, UsbInsertionAction.Ask);
+        }
+
+        /// <summary>
+        /// The member that the text names, ignoring case and surrounding blanks, or the fallback.
+        /// </summary>
+        internal static T Parse<T>(string value, T fallback) where T : struct
+        {
+            T member;
+            if (value == null || !Enum.TryParse(value.Trim(), true, out member) || !Enum.IsDefined(typeof(T), member))
             {
-                action = UsbInsertionAction.Ask;
+                member = fallback;
             }
-            return action;
+            return member;
         }
 
         /// <summary>
