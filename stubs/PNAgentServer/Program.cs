@@ -3,8 +3,10 @@
 // which it reads again for each request: users, apps, sessions and the settings of config.xml.
 // It serves config.xml, app data (RequestAppData), launch files (PNAgentResourceRequest: an ICA
 // file for ica30, a RADE launch document for rade) and reconnect data
-// (RequestReconnectSessionData). Requests carry credentials; a request to a smartcard location
-// counts as the card holder. Each request is logged on standard output as one line.
+// (RequestReconnectSessionData), and on change_password.aspx sets a user's new password
+// (RequestChangePassword), which it writes back to the data file. Requests carry credentials; a
+// request to a smartcard location counts as the card holder. Each request is logged on standard
+// output as one line.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -81,7 +83,7 @@ namespace PNAgentServer
 
         private void Handle(HttpListenerContext context)
         {
-            data = XElement.Load(dataFile);
+            data = XDocument.Load(dataFile, LoadOptions.PreserveWhitespace).Root;
             string path = context.Request.Url.AbsolutePath;
             string log = context.Request.HttpMethod + " " + path;
             string reply;
@@ -101,9 +103,11 @@ namespace PNAgentServer
                     using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                         body = reader.ReadToEnd();
                     XElement request = Parse(body);
-                    XElement user = Authenticate(request, path.IndexOf("smartcard", StringComparison.OrdinalIgnoreCase) >= 0);
+                    XElement change = path.EndsWith("/change_password.aspx", StringComparison.OrdinalIgnoreCase)
+                        ? request.Descendants("RequestChangePassword").FirstOrDefault() : null;
+                    XElement user = Authenticate(request, path.IndexOf("smartcard", StringComparison.OrdinalIgnoreCase) >= 0, change != null);
                     log += " user=" + (string)user.Attribute("name");
-                    reply = Answer(request, user, ref log);
+                    reply = change != null ? ChangePassword(change, user, ref log) : Answer(request, user, ref log);
                 }
             }
             catch (ServiceError e)
@@ -181,8 +185,11 @@ namespace PNAgentServer
             return new XDocument(new XDeclaration("1.0", "UTF-8", null), config).Declaration + "\n" + config;
         }
 
-        /// <summary>The user whose credentials the request carries, or the card holder.</summary>
-        private XElement Authenticate(XElement request, bool smartcard)
+        /// <summary>
+        /// The user whose credentials the request carries, or the card holder. A user whose
+        /// password must change is refused unless the request changes it.
+        /// </summary>
+        private XElement Authenticate(XElement request, bool smartcard, bool changingPassword)
         {
             IEnumerable<XElement> users = data.Element("Users").Elements("User");
             XElement user;
@@ -202,8 +209,9 @@ namespace PNAgentServer
             }
             if (user == null)
                 throw new ServiceError(HttpStatusCode.Forbidden, "CharlotteErrorBadCredentials", "Logon failed");
-            if (user.Attribute("error") != null)
-                throw new ServiceError(HttpStatusCode.Forbidden, (string)user.Attribute("error"), "Logon refused");
+            string error = (string)user.Attribute("error");
+            if (error != null && !(changingPassword && error == "CharlotteErrorCredentialsMustChange"))
+                throw new ServiceError(HttpStatusCode.Forbidden, error, "Logon refused");
             return user;
         }
 
@@ -218,6 +226,17 @@ namespace PNAgentServer
             if (request.Name == "PNAgentResourceRequest")
                 return LaunchFile(request, user, ref log);
             throw new ServiceError(HttpStatusCode.BadRequest, null, "Unknown request " + request.Name);
+        }
+
+        /// <summary>Sets the user's new password in the data file and drops a must-change error.</summary>
+        private string ChangePassword(XElement request, XElement user, ref string log)
+        {
+            log += " change-password";
+            user.SetAttributeValue("password", (string)request.Element("NewPassword"));
+            user.SetAttributeValue("error", null);
+            data.Document.Save(dataFile, SaveOptions.DisableFormatting);
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
+                new XElement("NFuseProtocol", new XAttribute("version", "4.1"), new XElement("ResponseChangePassword"));
         }
 
         private static string Reply(string name, IEnumerable<XElement> items)
