@@ -305,6 +305,10 @@ namespace Obrotro.RedirectionManager.Manager.Common
                     catch (Exception)
                     {
                         CdfLogger.TraceError("RedirectionManagerBase::Go : Exception occurred", new object[] { });
+                        if (pipeHandle != null && !pipeHandle.IsClosed)
+                        {
+                            UnsafeNamedPipe.ClosePipe(pipeHandle);
+                        }
                         PipeStateChange(false);
                         System.Threading.Thread.Sleep(1000);
                     }
@@ -418,22 +422,38 @@ namespace Obrotro.RedirectionManager.Manager.Common
                 if (!pipeHandle.IsClosed)
                 {
                     b = new byte[count];
-                    Monitor.Enter(readLock);
-                    IAsyncResult result = pipeFStream.BeginRead(b, 0, count, readAsyncCallback, readLock);
-                    Monitor.Wait(readLock);
-                    Monitor.Exit(readLock);
-                    try
+                    // A pipe read may deliver fewer bytes than asked for; read on until the
+                    // buffer is full.
+                    int offset = 0;
+                    do
                     {
-                        if (pipeFStream.EndRead(result) == 0)
+                        IAsyncResult result;
+                        Monitor.Enter(readLock);
+                        try
+                        {
+                            result = pipeFStream.BeginRead(b, offset, count - offset, readAsyncCallback, readLock);
+                            Monitor.Wait(readLock);
+                        }
+                        finally
+                        {
+                            Monitor.Exit(readLock);
+                        }
+                        try
+                        {
+                            int read = pipeFStream.EndRead(result);
+                            if (read == 0)
+                            {
+                                b = new byte[0];
+                                PipeStateChange(false);
+                            }
+                            offset += read;
+                        }
+                        catch
                         {
                             b = new byte[0];
                             PipeStateChange(false);
                         }
-                    }
-                    catch
-                    {
-                        PipeStateChange(false);
-                    }
+                    } while (b.Length > 0 && offset < count);
                 }
                 else
                 {
@@ -461,10 +481,10 @@ namespace Obrotro.RedirectionManager.Manager.Common
         }
 
         /// <summary>
-        /// Write string data to the name pipe
+        /// Write byte data to the name pipe
         /// </summary>
-        /// <param name="data">String object to write</param>
-        protected void WriteAsync(String data)
+        /// <param name="b">Bytes to write</param>
+        protected void WriteAsync(byte[] b)
         {
             CdfLogger.TraceEntryExitLog("RedirectionManagerBase::WriteAsync : Entry", new object[] { });
 
@@ -472,7 +492,6 @@ namespace Obrotro.RedirectionManager.Manager.Common
             {
                 if (!pipeHandle.IsClosed)
                 {
-                    byte[] b = System.Text.Encoding.UTF8.GetBytes(data);
                     pipeFStream.BeginWrite(b, 0, b.Length, writeAsyncCallback, null);
                 }
                 else
@@ -491,7 +510,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
         }
 
         /// <summary>
-        /// Write string data to the name pipe with header
+        /// Write byte data to the name pipe with header
         /// </summary>
         protected virtual void TransmitData(byte[] data)
         {
@@ -499,7 +518,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
             if (KeepAlive)
             {
                 String header = "<Size>0x" + data.Length.ToString("X8", System.Globalization.NumberFormatInfo.InvariantInfo) + "</Size>";
-                WriteAsync(header + System.Text.Encoding.UTF8.GetString(data));
+                WriteAsync(System.Text.Encoding.UTF8.GetBytes(header).Concat(data).ToArray());
             }
             CdfLogger.TraceEntryExitLog("RedirectionManagerBase::TransmitData : Exit", new object[] { });
         }
