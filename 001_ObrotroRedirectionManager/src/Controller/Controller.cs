@@ -250,15 +250,15 @@ namespace Obrotro.RedirectionManager.Controller
                             }
                         }
 
-                        // Dispose runs even if the thread was never alive. Entries stay in the
-                        // dictionary with a null ManagerObject, so GetManager then returns null
-                        // for them.
+                        // Dispose runs even if the thread was never alive.
                         if (manager.Value.ManagerObject != null)
                         {
                             manager.Value.ManagerObject.Dispose();
                             manager.Value.ManagerObject = null;
                         }
                     }
+                    // The entries go too, so the same session and category can be added again.
+                    Managers.Clear();
                 }
             }
             CdfLogger.TraceEntryExitLog("Controller::RemoveAll : Exit");

@@ -174,10 +174,9 @@ namespace Obrotro.RedirectionManager.Manager.Input
                     }
                 } while (--iRetries > 0);
 
-                // This returns the shared live instance rather than a snapshot. Later responses
-                // change the object the caller holds, and StoreSettings can be handed this same
-                // object back. The new InputSettings created above is thrown away.
-                settings = _settingsdata;
+                // The caller gets a copy taken under the lock, so later responses do not change
+                // the object it holds.
+                settings.Set(_settingsdata.Get());
             }
             CdfLogger.TraceEntryExitLog("InputManager::RetrieveSettings:Exit");
             return settings;

@@ -59,28 +59,34 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                         // The lock must be held while pulsing; RetrieveSettings releases it inside
                         // Monitor.Wait, so this does not block on the waiting caller.
                         Monitor.Enter(SettingsData);
-                        if (xmlReader.ReadToFollowing("FeatureState"))
+                        try
                         {
-                            // Enum.Parse throws on an unknown name, and the lock would then never
-                            // be released.
-                            SettingsData.FeatureState = (LocalIMEMode)Enum.Parse(typeof(LocalIMEMode), xmlReader.ReadString());
-                        }
+                            if (xmlReader.ReadToFollowing("FeatureState"))
+                            {
+                                // Enum.Parse throws on an unknown name; the lock is still released
+                                // below.
+                                SettingsData.FeatureState = (LocalIMEMode)Enum.Parse(typeof(LocalIMEMode), xmlReader.ReadString());
+                            }
 
-                        if (xmlReader.ReadToFollowing("LearnMoreURL"))
+                            if (xmlReader.ReadToFollowing("LearnMoreURL"))
+                            {
+                                SettingsData.LearnMoreURL = xmlReader.ReadString();
+                            }
+
+                            if (xmlReader.ReadToFollowing("IsIMEPageShown"))
+                            {
+
+                                SettingsData.IsIMEPageShown = (IMEPageShownMode)Enum.Parse(typeof(IMEPageShownMode), xmlReader.ReadString());
+                            }
+
+                            // Wakes a waiting RetrieveSettings even when none of the fields were
+                            // present.
+                            Monitor.Pulse(SettingsData);
+                        }
+                        finally
                         {
-                            SettingsData.LearnMoreURL = xmlReader.ReadString();
+                            Monitor.Exit(SettingsData);
                         }
-
-                        if (xmlReader.ReadToFollowing("IsIMEPageShown"))
-                        {
-
-                            SettingsData.IsIMEPageShown = (IMEPageShownMode)Enum.Parse(typeof(IMEPageShownMode), xmlReader.ReadString());
-                        }
-
-                        // Wakes a waiting RetrieveSettings even when none of the fields were
-                        // present.
-                        Monitor.Pulse(SettingsData);
-                        Monitor.Exit(SettingsData);
                         break;
 
                     default:
@@ -125,8 +131,8 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
         {
             CdfLogger.TraceEntryExitLog("LocalIMEManager::RetrieveSettings : Entry");
             ILocalIMESettings Settings = new LocalIMESettings();
-            // Because PipeStateChange(false) after the first timeout sets isActive false, later
-            // waits get no reply, and the final isActive check returns defaults.
+            // A timed-out request is sent once more; only when that one times out too is the pipe
+            // taken as lost, and the final isActive check returns defaults.
             int retryCount = 2;
             if (isActive)
             {
@@ -140,16 +146,19 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                     // Waits at most 5000 ms per attempt, with at most two attempts.
                     if (Monitor.Wait(SettingsData, 5000)) break;
 
-                    PipeStateChange(false);
                     retryCount--;
                     CdfLogger.TraceError("LocalIMEManager::RetrieveSettings : Timeout while waiting for LocalIMESettings. Attempt = {0}", retryCount);
+                    if (retryCount > 0)
+                        TransmitData(Encoding.UTF8.GetBytes("<LocalIMERetrieveSettings></LocalIMERetrieveSettings>"));
+                    else
+                        PipeStateChange(false);
                 } while (retryCount > 0);
                 
                 if (isActive)
                 {
-                    // Returns the shared instance, not a copy, so a later reply changes what the
-                    // caller holds.
-                    Settings = SettingsData;
+                    // Returns a copy taken under the lock, so a later reply does not change what
+                    // the caller holds.
+                    Settings.Set(SettingsData.Get());
                 }
                 Monitor.Exit(SettingsData);
             }

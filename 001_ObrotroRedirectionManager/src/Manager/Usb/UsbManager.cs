@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Security.Permissions;
 using System.Text;
 using System.Threading;
@@ -21,7 +22,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
     /// <summary>
     /// COM-visible manager for redirecting USB devices. It exchanges XML messages with the native
     /// side through the base class. Requests that need a reply block on a monitor until ProcessData
-    /// or a pipe state change pulses it.
+    /// or a pipe state change pulses it, or 5000 ms have passed.
     /// </summary>
     [
         ComVisible(true), ClassInterface(ClassInterfaceType.None),
@@ -33,7 +34,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
         /// <summary>
         /// This is also the monitor that RetrieveSettings waits on and that the USBRetrieveSettings
-        /// reply pulses. RetrieveSettings returns this same instance, so later replies overwrite
+        /// reply pulses. RetrieveSettings returns a copy of it, so later replies do not change
         /// what callers hold.
         /// </summary>
         private readonly UsbSettings SettingsData = new UsbSettings();
@@ -362,7 +363,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                         if (xReader.ReadToFollowing("DeviceID"))
                                         {
                                             string deviceId = xReader.ReadString();
-                                            TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach><DeviceID>" + deviceId
+                                            TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach><DeviceID>" + SecurityElement.Escape(deviceId)
                                                                                 + "</DeviceID><Force>1</Force></USBDeviceAttach>"));
                                         }
                                         else
@@ -443,9 +444,10 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         }
 
         /// <summary>
-        /// Sends a request and blocks until the reply or a pipe state change pulses SettingsData.
-        /// Taking the lock before TransmitData ensures a fast reply cannot pulse before Wait
-        /// begins. If the manager went inactive meanwhile, default settings are returned.
+        /// Sends a request and blocks until the reply or a pipe state change pulses SettingsData,
+        /// for at most 5000 ms. Taking the lock before TransmitData ensures a fast reply cannot
+        /// pulse before Wait begins. If no reply came or the manager went inactive meanwhile,
+        /// default settings are returned.
         /// </summary>
         public IUsbSettings RetrieveSettings()
         {
@@ -455,17 +457,16 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             {
                 Monitor.Enter(SettingsData);
                 TransmitData(Encoding.UTF8.GetBytes("<USBRetrieveSettings></USBRetrieveSettings>"));
-                Monitor.Wait(SettingsData);
-                if (isActive)
+                if (Monitor.Wait(SettingsData, 5000) && isActive)
                 {
-                    // The shared instance is returned, not a copy.
-                    retSettings = SettingsData;
+                    // A copy is returned, taken under the lock.
+                    retSettings.Set(SettingsData.Get());
                     Monitor.Exit(SettingsData);
                 }
                 else
                 {
                     Monitor.Exit(SettingsData);
-                    CdfLogger.TraceMessage("UsbManager::RetrieveSettings : USB manager is not active");
+                    CdfLogger.TraceMessage("UsbManager::RetrieveSettings : USB manager gave no reply or became inactive");
                 }
             }
             CdfLogger.TraceEntryExitLog("UsbManager::RetrieveSettings : Exit");
@@ -474,8 +475,8 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
         /// <summary>
         /// Same request-and-wait pattern as RetrieveSettings. The lock is entered before sending so
-        /// the reply's pulse is not missed. Returns null when inactive. An empty or null list is
-        /// returned without sorting.
+        /// the reply's pulse is not missed. Returns null when inactive or when no reply came within
+        /// 5000 ms. An empty or null list is returned without sorting.
         /// </summary>
         public IUsbDevice[] ListDevices()
         {
@@ -485,8 +486,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             {
                 Monitor.Enter(DeviceListLock);
                 TransmitData(Encoding.UTF8.GetBytes("<USBDeviceList></USBDeviceList>"));
-                Monitor.Wait(DeviceListLock);
-                if (isActive)
+                if (Monitor.Wait(DeviceListLock, 5000) && isActive)
                 {
                     deviceData = DeviceListData;
                     Monitor.Exit(DeviceListLock);
@@ -513,7 +513,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                 else
                 {
                     Monitor.Exit(DeviceListLock);
-                    CdfLogger.TraceMessage("UsbManager::ListDevices : USB manager became inactive");
+                    CdfLogger.TraceMessage("UsbManager::ListDevices : USB manager gave no reply or became inactive");
                 }
             }
             else
@@ -569,8 +569,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         }
 
         /// <summary>
-        /// The device ID is concatenated into the XML without escaping, as in the release and mode
-        /// requests below.
+        /// The device ID is escaped for the XML, as in the release and mode requests below.
         /// </summary>
         public void AttachDevice(IUsbDevice device)
         {
@@ -578,7 +577,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             if (isActive)
             {
                 TransmitData(Encoding.UTF8.GetBytes("<USBDeviceAttach><DeviceID>"
-                                                    + ((UsbDevice) device).DeviceId + "</DeviceID></USBDeviceAttach>"));
+                                                    + SecurityElement.Escape(((UsbDevice) device).DeviceId) + "</DeviceID></USBDeviceAttach>"));
             }
             else
             {
@@ -593,7 +592,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             if (isActive)
             {
                 TransmitData(Encoding.UTF8.GetBytes("<USBDeviceRelease><DeviceID>"
-                                                    + ((UsbDevice) device).DeviceId + "</DeviceID></USBDeviceRelease>"));
+                                                    + SecurityElement.Escape(((UsbDevice) device).DeviceId) + "</DeviceID></USBDeviceRelease>"));
             }
             else
             {
@@ -644,7 +643,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             if (isActive)
             {
                 TransmitData(Encoding.UTF8.GetBytes("<USBSetRedirectionMode><DeviceID>"
-                                                    + ((UsbDevice) device).DeviceId + "</DeviceID><Generic>" + (gUsb ? "true" : "false") + "</Generic></USBSetRedirectionMode>"));
+                                                    + SecurityElement.Escape(((UsbDevice) device).DeviceId) + "</DeviceID><Generic>" + (gUsb ? "true" : "false") + "</Generic></USBSetRedirectionMode>"));
             }
             else
             {
@@ -667,7 +666,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                     UsbDevice device = InsertDeviceListData[i];
                     insertList.Append(device.Attach ? "<USBDeviceAttach>" : "<USBDeviceRelease>");
                     insertList.Append("<DeviceID>");
-                    insertList.Append(device.DeviceId);
+                    insertList.Append(SecurityElement.Escape(device.DeviceId));
                     insertList.Append("</DeviceID>");
                     insertList.Append(device.Attach ? "</USBDeviceAttach>" : "</USBDeviceRelease>");
                     InsertDeviceListData[i] = null;
