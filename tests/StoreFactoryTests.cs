@@ -110,6 +110,11 @@ namespace Tests
                 Assert.Equal(StoreConfigurationStatus.Configured, loaded.StoreConfigurationStatus);
             }
 
+            var again = (PNAgentClient)factory.Create(null, stores, "Sales Apps", url, "user");
+            Assert.Equal(keyName + "1", again.ID, ignoreCase: true);
+            using (RegistryKey key = stores.OpenSubKey(keyName))
+                Assert.Equal("admin", key.GetValue("ConfiguredByAdministrator"));
+
             using (RegistryKey other = stores.CreateSubKey("other"))
             {
                 other.SetValue("type", "Web");

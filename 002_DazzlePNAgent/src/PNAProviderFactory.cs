@@ -99,10 +99,9 @@ namespace Dazzle.PNAgent
                 foreach(string prov in existingProviders)
                     existingProvidersL.Add(prov.ToLower());
 
-                // The existing names are lowercased but subName is not, so a name with capitals
-                // may never match and may not get a numeric suffix. Otherwise a name "Store" taken
-                // as "store" and "store1" ends up as "store2".
-                while (existingProvidersL.Contains(providerKeyName))
+                // The names are compared lowercased, as registry key names are case-insensitive: a
+                // name "Store" taken as "store" and "store1" ends up as "Store2".
+                while (existingProvidersL.Contains(providerKeyName.ToLower()))
                 {
                     n++;
                     providerKeyName = subName + n.ToString();
