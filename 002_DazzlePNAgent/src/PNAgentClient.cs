@@ -434,12 +434,11 @@ namespace Dazzle.PNAgent
                 retryTag +
                 " </PNAgentResourceRequest>\n";
 
-            // In smartcard mode, send errors are only traced and null is returned. The url out
-            // value is still set from the default launch URL.
+            // In smartcard mode, send errors are only traced and null is returned.
             if (bSmartcardLogon)
             {
                 var strIP = HostIPAddr.GetClientIPAddress();
-                var szRequest = string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><!DOCTYPE PNAgentResourceRequest SYSTEM ""NFuse.dtd""><PNAgentResourceRequest><Resource>{0}</Resource><Credentials><UserName></UserName><Password encoding=""ctx1""></Password><Domain type=""NT""></Domain></Credentials><ClientName>{1}</ClientName><ClientAddress>{2}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>", InName, Dns.GetHostName(), strIP);
+                var szRequest = string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><!DOCTYPE PNAgentResourceRequest SYSTEM ""NFuse.dtd""><PNAgentResourceRequest><Resource>{0}</Resource><Credentials><UserName></UserName><Password encoding=""ctx1""></Password><Domain type=""NT""></Domain></Credentials><ClientName>{1}</ClientName><ClientAddress>{2}</ClientAddress><LogonMethod>smartcard_prompt</LogonMethod><ClientType>ica30</ClientType><ICA_Options><SpecialFolderRedirection><Enabled>false</Enabled></SpecialFolderRedirection></ICA_Options></PNAgentResourceRequest>", SecurityElement.Escape(InName), Dns.GetHostName(), strIP);
                 StringBuilder request = new StringBuilder(szRequest.Length + 1); 
                 request.Append(szRequest);
                 try
@@ -456,9 +455,8 @@ namespace Dazzle.PNAgent
             {
                 ret = DoRequest(launchURL_integrated, launchURL_default, header, body, allowCredUI, isRequestForPreLaunch);
             }
-            // This dereferences the default launch URL, so it must be configured even on the
-            // smartcard path.
-            url = launchURL_default.ToString();
+            // The reported URL follows the logon mode used for the request.
+            url = bSmartcardLogon ? launchURL_smartcard.ToString() : launchURL_default.ToString();
             return ret;
         }
 
@@ -958,7 +956,7 @@ namespace Dazzle.PNAgent
                         {
                             if (subkey != null)
                             {
-                                var properties = subkey.CreateSubKey("Properties");
+                                using (var properties = subkey.CreateSubKey("Properties"))
                                 if (properties != null)
                                 {
                                     properties.SetValue("PutShortcutsInStartMenu", "true");
@@ -999,7 +997,7 @@ namespace Dazzle.PNAgent
                         {
                             if (subkey != null)
                             {
-                                var properties = subkey.CreateSubKey("properties");
+                                using (var properties = subkey.CreateSubKey("properties"))
                                 if (properties != null)
                                 {
                                     properties.SetValue("PutShortcutsOnDesktop", "true");
@@ -1027,7 +1025,8 @@ namespace Dazzle.PNAgent
 
                     var primaryStoreID = new StringBuilder(256);
                     GetPrimaryStore(primaryStoreID, 256);
-                    if (primaryStoreID.Equals(StoreId))
+                    // No primary store is known while the buffer stays empty.
+                    if (primaryStoreID.Length > 0 && primaryStoreID.ToString().Equals(StoreId))
                     {
                         ServiceRecordId = StoreId;
                         WhenToReconnectEnum iReconnect = WhenToReconnectEnum.Never;
@@ -1045,7 +1044,7 @@ namespace Dazzle.PNAgent
                         {
                             if (subkey != null)
                             {
-                                var properties = subkey.CreateSubKey("properties");
+                                using (var properties = subkey.CreateSubKey("properties"))
                                 if (properties != null)
                                 {
                                     // The mode is stored as its integer text. The refresh makes

@@ -156,13 +156,15 @@ namespace PNAgentServer
 
         /// <summary>
         /// config.xml. Its locations name the server of the data file; the client rewrites them
-        /// to the host it fetched the config from.
+        /// to the host it fetched the config from. defaultLocations="false" leaves out the plain
+        /// Location of each request.
         /// </summary>
         private string ConfigXml()
         {
             string server = "http://" + (string)Config.Attribute("serverName") + Root;
+            bool defaults = (string)Config.Attribute("defaultLocations") != "false";
             Func<string, XElement> locations = name => new XElement(name,
-                new XElement("Location", server + name.ToLowerInvariant() + ".aspx"),
+                defaults ? new XElement("Location", server + name.ToLowerInvariant() + ".aspx") : null,
                 new XElement("Integrated_Location", server + "integrated_" + name.ToLowerInvariant() + ".aspx"),
                 new XElement("Smartcard_Location", server + "smartcard_" + name.ToLowerInvariant() + ".aspx"));
             var logon = new XElement("Logon",
