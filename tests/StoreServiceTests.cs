@@ -319,6 +319,11 @@ namespace Tests
             Assert.Contains(requests, line => line.StartsWith("POST /Obrotro/PNAgent/smartcard_enumeration.aspx user=carol"));
             Assert.Contains(requests, line => line.StartsWith("POST /Obrotro/PNAgent/smartcard_resource.aspx user=carol launch=Notepad"));
             Assert.Contains(requests, line => line.StartsWith("POST /Obrotro/PNAgent/smartcard_resource.aspx user=carol launch=OfficeDesktop client=ica30 session=11"));
+
+            service.Dispose();
+            service = new PNAgentService(folder, "logon=\"sson,prompt\"", "logon=\"smartcard_prompt\" defaultLocations=\"false\"");
+            Run("add Cards " + service.Url, "apps cards");
+            Assert.Contains("ICA file from " + service.Url + "Obrotro/PNAgent/smartcard_resource.aspx", Run("ica cards Notepad"));
         }
 
         [Fact]
@@ -343,7 +348,13 @@ namespace Tests
             Assert.True(SubscriptionStateUtils.LocallyInstalled(notepad.State));
 
             Run("apps " + id);
-            Assert.False(host.App(id, "Notepad").RequiresReinstall());
+            PNAResource held = host.App(id, "Notepad");
+            Assert.False(held.RequiresReinstall());
+            File.WriteAllText(service.DataFile, File.ReadAllText(service.DataFile).Replace("clientTypes=\"ica30\" host=\"xa-host-1\" iconColor=\"3366CC\"",
+                "clientTypes=\"ica30,content\" host=\"xa-host-1\" iconColor=\"3366CC\""));
+            Run("apps " + id);
+            held.MergeFromNewerVersion(host.App(id, "Notepad"));
+            Assert.True(held.RequiresReinstall());
             File.WriteAllText(service.DataFile, File.ReadAllText(service.DataFile).Replace("Edit plain text", "Edit any text"));
             Run("apps " + id);
             Assert.True(host.App(id, "Notepad").RequiresReinstall());

@@ -42,9 +42,9 @@ namespace Dazzle.PNAgent
 
         public override string GetThumbprint()
         {
-            // The fingerprint is cached until a property change clears it. It stays null while
-            // IconThumb is unknown, so callers must treat null as "cannot tell yet" rather than
-            // "changed".
+            // The fingerprint is cached until a property change or a merge clears it. It stays
+            // null while IconThumb is unknown, so callers must treat null as "cannot tell yet"
+            // rather than "changed".
             if (_Thumbprint == null) {
                 if (IconThumb == null) {
                     return null;
@@ -126,8 +126,8 @@ namespace Dazzle.PNAgent
                         txt += s;
                 }
 
-               // The fingerprint hash is cached here. OnPropertyChanges clears it so the next call
-               // rebuilds it.
+               // The fingerprint hash is cached here. OnPropertyChanges and MergeFromNewerVersion
+               // clear it so the next call rebuilds it.
                _Thumbprint = Utils.BigHash(txt);
 
                 Tracer.DServices.Trace("GetThumbprint _Thumbprint = {0}, txt = {1}", _Thumbprint, txt);
@@ -689,6 +689,9 @@ namespace Dazzle.PNAgent
                     RadeLicenseType = newPnaRes.RadeLicenseType;
                     RadeOfflineMode = newPnaRes.RadeOfflineMode;
                 }
+                // These fields change without a property change, so the cached fingerprint is
+                // dropped here.
+                _Thumbprint = null;
             }
         }
 
@@ -878,7 +881,11 @@ namespace Dazzle.PNAgent
                     WebRequest imreq = WebRequest.Create(urlImage);
                     Utils.UpdateUserAgent(imreq, false);
                     using (WebResponse imresp = imreq.GetResponse()) {
-                        image = Image.FromStream(imresp.GetResponseStream());
+                        // The image needs its stream for as long as it lives, so it is read
+                        // from a copy that outlives the response.
+                        var imdata = new MemoryStream();
+                        imresp.GetResponseStream().CopyTo(imdata);
+                        image = Image.FromStream(imdata);
                     }
                 }
             }
@@ -888,11 +895,13 @@ namespace Dazzle.PNAgent
                 return false;
             }
             
-            // The one downloaded image fills all three icon sizes. The image object is never
-            // disposed here.
-            CacheImage(Details.Icon16, image);
-            CacheImage(Details.Icon32, image);
-            CacheImage(Details.Icon48, image);
+            // The one downloaded image fills all three icon sizes, and is then released.
+            using (image)
+            {
+                CacheImage(Details.Icon16, image);
+                CacheImage(Details.Icon32, image);
+                CacheImage(Details.Icon48, image);
+            }
 
             return true;
         }
