@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Part 001 through the real Controller, joined as the example host joins it.
+    /// The redirection manager through the real Controller, joined as the example host joins it.
     /// </summary>
     public class RedirectionManagerTests : IDisposable
     {
