@@ -159,12 +159,10 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                                             // Only the exact lowercase values "generic" and
                                                             // "true" count as set. Any other spelling reads as
                                                             // false.
-                                                            device.GenericDevice = (deviceType == "generic"
-                                                                ? true
-                                                                : false);
-                                                            device.OptiVCEnabled = (optiEnabled == "true" ? true : false);
-                                                            device.GUsbMode = (redirectionMode == "true" ? true : false);
-                                                            device.DenyRule = (denyRule == "true" ? true : false);
+                                                            device.GenericDevice = (deviceType == "generic");
+                                                            device.OptiVCEnabled = (optiEnabled == "true");
+                                                            device.GUsbMode = (redirectionMode == "true");
+                                                            device.DenyRule = (denyRule == "true");
                                                             device.VID = vid;
                                                             device.PID = pid;
                                                             // An empty parent name is stored as null, so callers
@@ -236,7 +234,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                             {
                                 // Any status text other than "Ready" marks the manager inactive.
                                 // The public methods then stop sending requests.
-                                isActive = xReader.Value == "Ready" ? true : false;                                
+                                isActive = xReader.Value == "Ready";
                                 OnStatusActiveChanged();
                             }
                         }
@@ -327,7 +325,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                 string ro = xReader.GetAttribute("ReadOnly");
                                 if (ro != null)
                                 {
-                                    SettingsData.NewDevicesReadOnly = (ro.ToLower() == "true" ? true : false);
+                                    SettingsData.NewDevicesReadOnly = (ro.ToLower() == "true");
                                 }
                                 SettingsData.NewDevices = UsbSettings.FromString(xReader.ReadString());
                             }
@@ -336,7 +334,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                                 string ro = xReader.GetAttribute("ReadOnly");
                                 if (ro != null)
                                 {
-                                    SettingsData.ExistingDevicesReadOnly = (ro.ToLower() == "true" ? true : false);
+                                    SettingsData.ExistingDevicesReadOnly = (ro.ToLower() == "true");
                                 }
                                 SettingsData.ExistingDevices = UsbSettings.FromString(xReader.ReadString());
                             }
@@ -625,7 +623,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
                 }
                 else
                 {
-                    CdfLogger.TraceMessage("DeviceMenu::AreDevicesAttached : No devices are attached");
+                    CdfLogger.TraceMessage("UsbManager::AreDevicesAttached : No devices are attached");
                 }
             }
             else
