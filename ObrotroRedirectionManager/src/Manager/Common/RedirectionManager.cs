@@ -23,7 +23,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
         IntPtr _hwnd;
 
         /// <summary>
-        /// Win23 Window Handle constructor
+        /// Win32 Window Handle constructor
         /// </summary>
         /// <param name="hwnd">Window handle to wrap</param>
         public Win32WindowHandle(IntPtr hwnd)
@@ -257,7 +257,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
                         if (KeepAlive)
                         {
                             IntPtr curSessMWnd = (IntPtr)Callbacks.GetSessionMainWindow(sessionId);
-                            if (curSessMWnd != IntPtr.Zero && (IntPtr)curSessMWnd != handleSessionMainWindow)
+                            if (curSessMWnd != IntPtr.Zero && curSessMWnd != handleSessionMainWindow)
                             {
                                 evtName = "Global" + @"\" + "ObrotroRedirectionManager-";
                                 evtName += (curSessMWnd.ToString() + "-" + channelName.Trim());
@@ -310,7 +310,7 @@ namespace Obrotro.RedirectionManager.Manager.Common
                             UnsafeNamedPipe.ClosePipe(pipeHandle);
                         }
                         PipeStateChange(false);
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                     }
                 }
             }

@@ -36,7 +36,7 @@ namespace Obrotro.RedirectionManager.Manager.Input
         /// <param name="parent">Handle to parent window</param>
         public InputManager(int sessionUniqueId, InteropCallback callbacks, Win32WindowHandle parent) : base(sessionUniqueId, callbacks, "CTXICA ", parent, false)
         {
-            CdfLogger.TraceEntryExitLog("InputManager::InputManager::Contructor");
+            CdfLogger.TraceEntryExitLog("InputManager::InputManager::Constructor");
         }
 
         /// <summary>
@@ -147,8 +147,6 @@ namespace Obrotro.RedirectionManager.Manager.Input
             CdfLogger.TraceEntryExitLog("InputManager::RetrieveSettings:Entry");
             InputSettings settings = new InputSettings();
 
-            StringBuilder sbRequest = new StringBuilder("<ReqRelativeMouseData></ReqRelativeMouseData>");
-
             lock (_settingsdata)
             {
                 // The waiting loop runs at most twice. If no response arrives, the caller waits
@@ -157,7 +155,7 @@ namespace Obrotro.RedirectionManager.Manager.Input
                 // The request is sent while the lock is held, so the Pulse from ProcessData can
                 // only happen once Wait has released the lock. This means the reply cannot be lost
                 // between the send and the wait.
-                TransmitData(Encoding.UTF8.GetBytes(sbRequest.ToString()));
+                TransmitData(Encoding.UTF8.GetBytes("<ReqRelativeMouseData></ReqRelativeMouseData>"));
 
                 // Need to wait until the data has come in or we have waited twice
                 do

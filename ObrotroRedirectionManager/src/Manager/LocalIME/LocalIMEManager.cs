@@ -37,14 +37,14 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
         protected override void ProcessData(byte[] data)
         {
             CdfLogger.TraceEntryExitLog("LocalIMEManager::ProcessData : Entry");
-            var reader = new MemoryStream(data);
-            XmlReader xmlReader = XmlReader.Create(reader);
+            var stream = new MemoryStream(data);
+            XmlReader xmlReader = XmlReader.Create(stream);
 
             // Only the first node is examined, and the switch depends on it being the root
             // element.
             if (xmlReader.Read())
             {
-                // Popular something of interest from the XML
+                // Pull something of interest from the XML
                 CdfLogger.TraceMessage("LocalIMEManager::ProcessData : processing tag {0} ", xmlReader.Name);
                 switch (xmlReader.Name)
                 {
@@ -94,7 +94,7 @@ namespace Obrotro.RedirectionManager.Manager.LocalIME
                         break;
                 }
             }
-            reader.Close();
+            stream.Close();
             CdfLogger.TraceEntryExitLog("LocalIMEManager::ProcessData : Exit");
         }
 

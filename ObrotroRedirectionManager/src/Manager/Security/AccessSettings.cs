@@ -97,7 +97,7 @@ namespace Obrotro.RedirectionManager.Manager.Security
             CdfLogger.TraceEntryExitLog("AccessSettings::SetAbsoluteValue : Exit");
         }
 
-        #region Membr variables
+        #region Member variables
         public icoSecuritySetting securitySetting
         {
             get { return _securitySetting; }
