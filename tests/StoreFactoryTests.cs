@@ -12,7 +12,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Part 002 without a network: the factory and the provider on config files and registry keys.
+    /// The PNAgent provider without a network: the factory and the provider on config files and
+    /// registry keys.
     /// </summary>
     public class StoreFactoryTests : IDisposable
     {

@@ -88,8 +88,8 @@ namespace Tests
     }
 
     /// <summary>
-    /// Part 002 end to end: StoreHost and the real factory, provider and resources against the
-    /// service stand-in.
+    /// The PNAgent provider end to end: StoreHost and the real factory, provider and resources
+    /// against the service stand-in.
     /// </summary>
     public class StoreServiceTests : IDisposable
     {
