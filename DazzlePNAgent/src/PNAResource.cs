@@ -333,8 +333,8 @@ namespace Dazzle.PNAgent
                     Uri urlImage = new Uri(_icoURL);
                     if (urlImage.IsFile)
                     {
-                        byte[] data_Renamed = File.ReadAllBytes(urlImage.LocalPath);
-                        output.Write(data_Renamed, 0, data_Renamed.Length);
+                        byte[] data = File.ReadAllBytes(urlImage.LocalPath);
+                        output.Write(data, 0, data.Length);
                         return true;
                     }
                     else {
@@ -390,7 +390,7 @@ namespace Dazzle.PNAgent
                         }
                         return true;
                     } catch (Exception e) {
-                        Tracer.PNA.Error(e, "error genering icon from single image ");
+                        Tracer.PNA.Error(e, "error generating icon from single image ");
                         return false;
                     }
                 }
