@@ -116,7 +116,7 @@ namespace Dazzle.PNAgent
         /// Common end tag for all request strings to Xml-Based PNAgent protocol sites.
         /// </summary>
         private const string ctxs_NFUSE_FOOTER = @"</NFuseProtocol>";
-        private string __lastConfigText;
+        private string lastConfigText;
 
         #endregion
 
@@ -158,7 +158,7 @@ namespace Dazzle.PNAgent
                         // certain we can launch rdp resources when connecting to the I-AM backend by supplying this ICA
                         // info.
                         if (!SubscriptionStateUtils.IsLogicallySubscribed(r.State) &&
-                            ((List<String>)r.clientTypes).Contains("ica30"))
+                            r.clientTypes.Contains("ica30"))
                         {
                             r.LaunchCommandLine = XenAppInstaller.GetIcaLaunchString(r.RID, r.IdWithinFarm, null, false);
                         }
@@ -460,7 +460,7 @@ namespace Dazzle.PNAgent
             return ret;
         }
 
-        public Boolean SetLaunchParam(String strJasonLaunchParam)
+        public Boolean SetLaunchParam(String strJsonLaunchParam)
         {
             return true; 
         }
@@ -496,7 +496,7 @@ namespace Dazzle.PNAgent
                         mstate.SecondaryDialogOpen = false;
                         if (r == CredChangeStatus.NotAvailable)
                         {
-                            Tracer.PNA.Error("Store '{0}' is not configued with any allowed authentication methods", FriendlyName);
+                            Tracer.PNA.Error("Store '{0}' is not configured with any allowed authentication methods", FriendlyName);
                             throw new CommsError(this, "No available login methods");
                         }
                         else if (r == CredChangeStatus.UpdatedAndValidated)
@@ -539,23 +539,23 @@ namespace Dazzle.PNAgent
         {
             var response = "";
             Uri url;
-            ICredManager _cred = cred;
-            if (_cred == null)
+            ICredManager credManager = cred;
+            if (credManager == null)
             {
                 throw new CommsError(this, "No allowed logon methods");
             }
             // Integrated credentials use the integrated URL. Explicit credentials and SSO both use
             // the default URL. The order matters: the credential type is checked before the SSO
             // mode.
-            if (_cred.CredentialType == CredentialType.Integrated)
+            if (credManager.CredentialType == CredentialType.Integrated)
             {
                 url = iurl;
             }
-            else if (_cred.CredentialType == CredentialType.Explicit)
+            else if (credManager.CredentialType == CredentialType.Explicit)
             {
                 url = nurl;
             }
-            else if (_cred.SSOMode == SSOMode.On)
+            else if (credManager.SSOMode == SSOMode.On)
             {
                 url = nurl;
                 Tracer.PNA.Trace("PNA SSOn functionality being used. Suppressing credential request from user.");
@@ -576,7 +576,7 @@ namespace Dazzle.PNAgent
                     // For file URLs an empty <Credentials/> element is placed between the two
                     // request halves. The single-part form is sent as is.
                     req.StringContent = (requestB != null) ? request + "<Credentials/>\n" + requestB : request;
-                    Response res = _cred.ProxyRequest(CallType.PNA, req);
+                    Response res = credManager.ProxyRequest(CallType.PNA, req);
 
                     using (TextReader s = new StreamReader(new MemoryStream(res.Content)))
                     {
@@ -585,14 +585,13 @@ namespace Dazzle.PNAgent
                 }
                 else
                 {
-					String url_str = url.ToString();
-                    using (var ACI = PNAProviderFactory.AuthConnection.CreateRequestContext(url_str, "PNA", AuthenticationFlags.Default))
+                    using (var requestContext = PNAProviderFactory.AuthConnection.CreateRequestContext(url.ToString(), "PNA", AuthenticationFlags.Default))
                     {
                         // If preparation does not succeed, nothing is sent and the empty string is
                         // returned. XML parsing of that reply then fails downstream.
-                        if (ACI.Prepare() == AuthenticationResult.Success)
+                        if (requestContext.Prepare() == AuthenticationResult.Success)
                         {
-                            Request req = new Request(ACI.GetTranslatedUrl());
+                            Request req = new Request(requestContext.GetTranslatedUrl());
                             if (requestB == null)
                             {
                                 // With a single-part request, the prelaunch scope cookie is
@@ -613,7 +612,7 @@ namespace Dazzle.PNAgent
                                 req.StringContent = request + "<Credentials/>\n" + (isRequestForPreLaunch ? " <ClientCookie name=\'Scope\' target=\'\'>" + PNProviderConstants.PrelaunchPNFolder + "</ClientCookie> ": " ") + requestB;
                             }
 
-                            using (TextReader s = new StreamReader(new MemoryStream(_cred.ProxyRequest(CallType.PNA, req).Content)))
+                            using (TextReader s = new StreamReader(new MemoryStream(credManager.ProxyRequest(CallType.PNA, req).Content)))
                             {
                                 response = s.ReadToEnd();
                             }
@@ -630,7 +629,7 @@ namespace Dazzle.PNAgent
                     // HandleError may throw a more specific RetryException or CommsError. Only
                     // when it does not (not possible with the shown switch) would the generic
                     // error below be used.
-                    HandleError(e.Response.Headers, _cred);
+                    HandleError(e.Response.Headers, credManager);
                 }
                 Tracer.PNA.Error(e, "DoRequest threw exception");
                 throw new CommsError(this, e.Message, descr);
@@ -639,7 +638,7 @@ namespace Dazzle.PNAgent
             {
                 // The SSO exception's own headers are used, and its no-credentials flag selects
                 // the SSO fallback branch in HandleError.
-                HandleError(e.ErrorHeaders, _cred, e.WasNoCredentials);
+                HandleError(e.ErrorHeaders, credManager, e.WasNoCredentials);
                 Tracer.PNA.Error(e, "DoRequest threw exception");
                 throw new CommsError(this, e.Message);
             }
@@ -652,8 +651,7 @@ namespace Dazzle.PNAgent
 
         private void HandleError(WebHeaderCollection headers, ICredManager creds, bool wasNoCredentialsError = false)
         {
-            var errorId = "";
-            errorId = headers[dpErrorIdHeader];
+            var errorId = headers[dpErrorIdHeader];
             Tracer.PNA.Trace("DoRequest exception: PNA site errorId is {0}", errorId);
 
             switch (errorId)
@@ -740,7 +738,7 @@ namespace Dazzle.PNAgent
                     {
                         try
                         {
-                            var szConfigXML = (string)null;
+                            string szConfigXML = null;
                             var mode = ConfigMode.None;
                             // The cache file is tried only when the caller allows it. A read
                             // failure falls through to the network download instead of failing the
@@ -816,7 +814,7 @@ namespace Dazzle.PNAgent
                     reconnectURL_smartcard = SanitizeURI(newUri(GetValueFromElement(doc.DocumentElement, "Request", "Reconnect", "Smartcard_Location")));
                     changePasswordURL = SanitizeURI(newUri(GetValueFromElement(doc.DocumentElement, "Request", "Change_Password", "Location")));
 
-                    var t = CredentialType.Unavailable;
+                    var credTypes = CredentialType.Unavailable;
 
                     // GetChildByName returns null when there is no Logon element, so .FirstChild
                     // then throws and the whole config read fails with false.
@@ -831,7 +829,7 @@ namespace Dazzle.PNAgent
                                 switch (el.InnerText.ToLower())
                                 {
                                     case "prompt":
-                                        t |= CredentialType.Explicit;
+                                        credTypes |= CredentialType.Explicit;
                                         break;
                                     default:
                                         break;
@@ -843,14 +841,14 @@ namespace Dazzle.PNAgent
                                         var sso = GetValueFromElement(doc.DocumentElement, "Logon", "EnableKerberos");
                                         if (sso == null || sso.ToLower() != "true")
                                         {
-                                            t |= CredentialType.Explicit;
+                                            credTypes |= CredentialType.Explicit;
                                         }
                                         break;
                                     // Smartcard logon switches every enum, launch and reconnect
                                     // call in this class to the smartcard URLs and send path.
                                     case "smartcard_prompt":
                                         bSmartcardLogon = true;
-                                        t |= CredentialType.Smartcard;
+                                        credTypes |= CredentialType.Smartcard;
                                         break;
                                 }
                             }
@@ -896,13 +894,13 @@ namespace Dazzle.PNAgent
                     if (enumURL_default == null || launchURL_default == null)
                     {
                         Tracer.PNA.Error("enumURL_default/launchURL_default is not configured");
-                        t &= ~CredentialType.Explicit;
+                        credTypes &= ~CredentialType.Explicit;
                     }
 
                     var explicitOptional = Config.AllowPassword ? CredentialType.Explicit : CredentialType.Unavailable;
                     // Explicit is OR-ed in when passwords are allowed locally, whatever the server
                     // listed. Unavailable remains only if neither source grants a type.
-                    AllowedCredTypes = t | explicitOptional;
+                    AllowedCredTypes = credTypes | explicitOptional;
                     Tracer.PNA.Trace("AllowedCredTypes={0} for provider '{1}'", AllowedCredTypes, FriendlyName);
                     if (AllowedCredTypes == CredentialType.Unavailable)
                     {
@@ -1345,19 +1343,19 @@ namespace Dazzle.PNAgent
                 ret += "    <DesiredDetails>icon-info</DesiredDetails>\n";
             }
             // This loop emits one request fragment per set flag, taking the lowest set bit each
-            // time. d & (d - 1) clears the lowest bit, and XOR with d isolates it. For example, d
-            // = 0b1010 gives lowest = 0b1000 and x = 0b0010; then d becomes 0b1000 and the next
-            // pass yields 0b1000. Every single flag that can reach this loop must have an entry in
-            // ResourceDetails, or the lookup throws KeyNotFoundException.
+            // time. d & (d - 1) clears the lowest bit, and XOR with d isolates it. For example,
+            // d = 0b1010 gives withoutLowest = 0b1000 and lowest = 0b0010; then d becomes 0b1000
+            // and the next pass yields 0b1000. Every single flag that can reach this loop must
+            // have an entry in ResourceDetails, or the lookup throws KeyNotFoundException.
             var d = (uint)requiredDetails;
             while (d != 0)
             {
-                var lowest = d & (d - 1);
-                var x = lowest ^ d;
-                var details = (PNADetails)x;
+                var withoutLowest = d & (d - 1);
+                var lowest = withoutLowest ^ d;
+                var details = (PNADetails)lowest;
                 var det = ResourceDetails[details];
                 ret += det;
-                d = d & ~x;
+                d = d & ~lowest;
             }
             return ret;
         }
@@ -1455,13 +1453,13 @@ namespace Dazzle.PNAgent
                             {
                                 r.ShowOnStartmenu = Convert.ToBoolean(ase.GetAttribute("value"));
                             }
-                            var parsedStuff = ParseDescription(GetValueFromElement(settings, "Description"));
-                            r.Description = parsedStuff.CleanedDescription;
-                            r.Recommended = ParseRecommendedModeFromKeywords(parsedStuff.Keywords);
-                            r.ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedStuff.Properties);
-                            r.Keywords = parsedStuff.KeywordAndPropertyString;
+                            var parsedDescription = ParseDescription(GetValueFromElement(settings, "Description"));
+                            r.Description = parsedDescription.CleanedDescription;
+                            r.Recommended = ParseRecommendedModeFromKeywords(parsedDescription.Keywords);
+                            r.ObrotroOnlinePromptMode = ParseObrotroOnlinePromptMode(parsedDescription.Properties);
+                            r.Keywords = parsedDescription.KeywordAndPropertyString;
                             r.contentAddress = GetValueFromElement(settings, "ContentAddress");
-                            var clientTypeFromKeywords = InstallAPI.ImpliedClientTypeFromKeywords(parsedStuff.Keywords);
+                            var clientTypeFromKeywords = InstallAPI.ImpliedClientTypeFromKeywords(parsedDescription.Keywords);
                             // A client type implied by the description keywords takes priority.
                             // The ClientType elements of the reply are read only when no such
                             // keyword is present.
@@ -1503,14 +1501,14 @@ namespace Dazzle.PNAgent
                         }
                     }
 
-                    foreach (XmlElement color in e.GetElementsByTagName("IconData"))
+                    foreach (XmlElement iconData in e.GetElementsByTagName("IconData"))
                     {
-                        var data = color.InnerText;
+                        var data = iconData.InnerText;
                         // int.Parse throws on a missing or non-numeric size or bpp. That ends
                         // parsing for the whole resource, which is then reported as failed.
-                        var size = Int32.Parse(color.GetAttribute("size"));
-                        var bpp = Int32.Parse(color.GetAttribute("bpp"));
-                        var format = color.GetAttribute("format");
+                        var size = Int32.Parse(iconData.GetAttribute("size"));
+                        var bpp = Int32.Parse(iconData.GetAttribute("bpp"));
+                        var format = iconData.GetAttribute("format");
                         if (r.SetIcon(data, size, bpp, format))
                         {
                             if (size == 32)
@@ -1837,8 +1835,8 @@ namespace Dazzle.PNAgent
         {
             get
             {
-                var _cred = this.cred;
-                return _cred != null && _cred.CredentialType != CredentialType.Unavailable;
+                var credManager = this.cred;
+                return credManager != null && credManager.CredentialType != CredentialType.Unavailable;
             }
         }
 
@@ -1884,7 +1882,7 @@ namespace Dazzle.PNAgent
                     return CredChangeStatus.NotAvailable;
                 }
                 var problem = credentialsProblem;
-                var intial = true;
+                var initial = true;
                 // loop funnily enough has two exit paths, cancel or complete.
                 while (true)
                 {
@@ -1902,7 +1900,7 @@ namespace Dazzle.PNAgent
                             // credentials. Otherwise the password-change prompt is shown.
                             if (changePasswordMethod == ChangePasswordMethod.None)
                             {
-                                if (!intial)
+                                if (!initial)
                                 {
                                     LoginMessage(dispatcher, CommonResource.PasswordExpiredChangePasswordNotAllowed, MessageBoxImage.Error);
                                 }
@@ -1915,7 +1913,7 @@ namespace Dazzle.PNAgent
                             }
                             break;
                         default:
-                            if (!intial)
+                            if (!initial)
                             {
                                 // If the token is not set, we show a generic message
                                 string localizedMessage =
@@ -1926,7 +1924,7 @@ namespace Dazzle.PNAgent
                             result = ShowUI(dispatcher, () => cred.PromptUser());
                             break;
                     }
-                    intial = false;
+                    initial = false;
                     if (result == CredChangeStatus.NewValidationRequired)
                     {
                         Tracer.PNA.Trace("User cancelled login");
@@ -1968,10 +1966,10 @@ namespace Dazzle.PNAgent
 
         public override void FlushCredentials(Boolean keepUsername)
         {
-            var _cred = this.cred;
-            if (_cred != null)
+            var credManager = this.cred;
+            if (credManager != null)
             {
-                _cred.ScrubCredentials(true, keepUsername);
+                credManager.ScrubCredentials(true, keepUsername);
             }
         }
 
@@ -2079,7 +2077,6 @@ namespace Dazzle.PNAgent
                 "    <HostId type=\"ima-host-id\">" + sess.hostId + "</HostId>" +
                 "    <SessionId>" + sess.Id + "</SessionId>" +
                 "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
-            var hostname = Dns.GetHostName();
             var ipAddress = HostIPAddr.GetClientIPAddress();
             // The client address is sent only when one could be determined.
             if (!String.IsNullOrWhiteSpace(ipAddress))
@@ -2259,7 +2256,6 @@ namespace Dazzle.PNAgent
                     "  <RequestReconnectSessionData>\n";
 
                 body += "    <ClientName>" + Environment.MachineName + "</ClientName>\n";
-                var hostname = Dns.GetHostName();
                 var ipAddress = HostIPAddr.GetClientIPAddress();
                 if (!String.IsNullOrWhiteSpace(ipAddress))
                     body += "    <ClientAddress>" + ipAddress + "</ClientAddress>\n";
@@ -2536,7 +2532,7 @@ namespace Dazzle.PNAgent
                     // The registry value uses the enum's numbers: 0 no action, 1 disconnect, 2
                     // logoff.
                     subkey.SetValue("SmartcardRemovalAction",
-                        action == SmartcardRemovalAction.DisconnectSession ? 1 : action == SmartcardRemovalAction.NoAction ? 0 : 2,
+                        (int)action,
                         RegistryValueKind.DWord
                         );
                     Tracer.Misc.Trace("Smartcard removal policy is {0}", action);
